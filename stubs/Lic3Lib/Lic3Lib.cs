@@ -93,9 +93,12 @@ namespace Lic3Lib
         /// </summary>
         public void DoReturn()
         {
-            var kept = File.ReadAllLines(ClioReader.StorePath).Select(line => line.Split(';'))
-                .Where(fields => fields[0] != _clio.ProductKey || fields[3] != _clio.Workplace);
-            File.WriteAllLines(ClioReader.StorePath, kept.Select(fields => string.Join(";", fields)).ToArray());
+            var kept = File.ReadAllLines(ClioReader.StorePath).Where(line =>
+            {
+                var fields = line.Split(';');
+                return fields[0] != _clio.ProductKey || fields[3] != _clio.Workplace;
+            });
+            File.WriteAllLines(ClioReader.StorePath, kept);
         }
     }
 

@@ -53,9 +53,10 @@ int EnumWindows(EnumWindowsProc callback, int lParam)
 
 int GetClassName(intptr_t hwnd, char *buffer, int max_count)
 {
+    Display *display = display_get();
     XClassHint hint = { NULL, NULL };
     buffer[0] = '\0';
-    if (!display_get() || !XGetClassHint(display_get(), hwnd, &hint)) {
+    if (!display || !XGetClassHint(display, hwnd, &hint)) {
         return 0;
     }
     int length = copy_text(hint.res_class, buffer, max_count);
@@ -66,9 +67,10 @@ int GetClassName(intptr_t hwnd, char *buffer, int max_count)
 
 int GetWindowText(intptr_t hwnd, char *buffer, int max_count)
 {
+    Display *display = display_get();
     char *name = NULL;
     buffer[0] = '\0';
-    if (!display_get() || !XFetchName(display_get(), hwnd, &name)) {
+    if (!display || !XFetchName(display, hwnd, &name)) {
         return 0;
     }
     int length = copy_text(name, buffer, max_count);
