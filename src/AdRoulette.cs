@@ -62,8 +62,12 @@ namespace Peldafen.Alm.App.Models
                 await UpdateAdsAsync().ConfigureAwait(false);
             }
             // Next's upper bound is exclusive, so the index stays within the list. Returns null
-            // when no ads are held.
-            return _ads.Any() ? _ads[_prng.Next(0, _ads.Count)] : null;
+            // when no ads are held. The lock keeps an update on the timer's thread from changing
+            // the list meanwhile.
+            lock (_ads)
+            {
+                return _ads.Any() ? _ads[_prng.Next(0, _ads.Count)] : null;
+            }
         }
 
         private async void UpdateTimerElapsed(object sender, ElapsedEventArgs e)
@@ -74,12 +78,15 @@ namespace Peldafen.Alm.App.Models
 
         private async System.Threading.Tasks.Task UpdateAdsAsync()
         {
-            // Skips the call while an update is already running.
-            if (_isUpdating)
+            // Skips the call while an update is already running, on this or another thread.
+            lock (_ads)
             {
-                return;
+                if (_isUpdating)
+                {
+                    return;
+                }
+                _isUpdating = true;
             }
-            _isUpdating = true;
             // Paused so Elapsed does not fire again during a slow fetch. The finally block
             // restores the user's setting.
             _updateTimer.Enabled = false;
@@ -88,23 +95,26 @@ namespace Peldafen.Alm.App.Models
                 var ads = await _adService.GetAdsAsync().ConfigureAwait(false);
                 // A non-empty result replaces every ad and deletes the old temp images first. An
                 // empty result keeps current ads and drops only expired ones.
-                if (ads.Any())
+                lock (_ads)
                 {
-                    foreach (var ad in _ads)
+                    if (ads.Any())
                     {
-                        // Altes Bild entfernen
-                        RemoveTempImage(ad);
+                        foreach (var ad in _ads)
+                        {
+                            // Altes Bild entfernen
+                            RemoveTempImage(ad);
+                        }
+                        _ads.Clear();
+                        _ads.AddRange(ads);
                     }
-                    _ads.Clear();
-                    _ads.AddRange(ads);
-                }
-                else
-                {
-                    var removals = _ads.Where(ad => ad.IsExpired).ToList();
-                    foreach (var removal in removals)
+                    else
                     {
-                        _ads.Remove(removal);
-                        RemoveTempImage(removal);
+                        var removals = _ads.Where(ad => ad.IsExpired).ToList();
+                        foreach (var removal in removals)
+                        {
+                            _ads.Remove(removal);
+                            RemoveTempImage(removal);
+                        }
                     }
                 }
             }
@@ -115,7 +125,10 @@ namespace Peldafen.Alm.App.Models
             }
             finally
             {
-                _isUpdating = false;
+                lock (_ads)
+                {
+                    _isUpdating = false;
+                }
                 _updateTimer.Enabled = IsAutoUpdateEnabled;
             }
         }

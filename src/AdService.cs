@@ -45,7 +45,10 @@ namespace Peldafen.Alm.App.Models
             GroupCollection imageData = Regex.Match(dataUrl, @"^data:image\/((?<type>[\w\/]+))?;base64,(?<data>.+)$").Groups;
             byte[] image = Convert.FromBase64String(imageData["data"].Value);
             string extension = imageData["type"].Value;
-            string fileName = Path.Combine(Path.GetTempPath(), Path.ChangeExtension(Path.GetTempFileName(), extension));
+            string tempFileName = Path.GetTempFileName();
+            string fileName = Path.Combine(Path.GetTempPath(), Path.ChangeExtension(tempFileName, extension));
+            // The empty file that GetTempFileName creates only lends its name to the image.
+            File.Delete(tempFileName);
             File.WriteAllBytes(fileName, image);
             return fileName;
         }

@@ -22,8 +22,8 @@ namespace Peldafen.Alm.App.Models
     public class AllplanWatchdog : IAllplanWatchdog
     {
         /// <summary>
-        /// All watchdogs share this class and prefix, so the shared worker filters consistently
-        /// whichever one started it.
+        /// All watchdogs share this class and prefix, so the shared worker lists the windows once
+        /// for all of them.
         /// </summary>
         private const string AllplanWindowClass = "ALLPLOT_MainFrameClass";
         private const string AllplanWindowNamePrefix = "Allplan ";

@@ -85,9 +85,9 @@ namespace Peldafen.Alm.App.Models
             lock (RegisteredWatchdogsLock)
             {
                 _registeredWatchdogs.Remove(this);
-                // Joins only a running background worker. Since the list is empty, its loop exits
-                // after the current sleep.
-                if (_registeredWatchdogs.Count == 0 && _watchdogWorkerThread.ThreadState == ThreadState.Background)
+                // Joins only a running background worker, and not from its own handlers. Since the
+                // list is empty, its loop exits after the current sleep.
+                if (_registeredWatchdogs.Count == 0 && _watchdogWorkerThread.ThreadState == ThreadState.Background && _watchdogWorkerThread != Thread.CurrentThread)
                 {
                     workerToJoin = _watchdogWorkerThread;
                 }
@@ -133,8 +133,8 @@ namespace Peldafen.Alm.App.Models
         }
 
         /// <summary>
-        /// Runs as the instance that created the thread, so its window class and process prefix
-        /// filter the windows for all registered watchdogs.
+        /// Serves every registered watchdog with the windows of its own window class and process
+        /// prefix, listed once for all watchdogs that share them.
         /// </summary>
         private void WindowWatchdogWorker()
         {
@@ -143,14 +143,19 @@ namespace Peldafen.Alm.App.Models
                 int watchdogsMinimumUpdateTime;
                 lock (RegisteredWatchdogsLock)
                 {
-                    // Events are raised on this background thread while the lock is held.
-                    List<WindowInfo> windows = GetWindows();
-                    foreach (WindowWatchdog watchdog in _registeredWatchdogs)
+                    // Events are raised on this background thread while the lock is held. A handler
+                    // may stop a watchdog, so a copy of the list is walked.
+                    foreach (var sameFilter in _registeredWatchdogs.ToList().GroupBy(watchdog => (watchdog._windowClassName, watchdog._processNamePrefix)))
                     {
-                        watchdog.Update(windows);
+                        List<WindowInfo> windows = sameFilter.First().GetWindows();
+                        foreach (WindowWatchdog watchdog in sameFilter)
+                        {
+                            watchdog.Update(windows);
+                        }
                     }
-                    // The fastest interval wins: 1500 and 250 give a 250 ms sleep.
-                    watchdogsMinimumUpdateTime = _registeredWatchdogs.Min(watchdog => watchdog._workerThreadSleepTime);
+                    // The fastest interval wins: 1500 and 250 give a 250 ms sleep; none when the last
+                    // watchdog stopped.
+                    watchdogsMinimumUpdateTime = _registeredWatchdogs.Select(watchdog => watchdog._workerThreadSleepTime).DefaultIfEmpty(0).Min();
                 }
                 Thread.Sleep(watchdogsMinimumUpdateTime);
             }

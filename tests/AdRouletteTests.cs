@@ -56,6 +56,7 @@ namespace Peldafen.Alm.App.Tests
             while (expired.ValidTo == null);
             Assert.Equal(new byte[] { 1, 2, 3 }, File.ReadAllBytes(expired.ImagePath));
             Assert.Equal(".png", Path.GetExtension(expired.ImagePath));
+            Assert.False(File.Exists(Path.ChangeExtension(expired.ImagePath, "tmp")));
 
             adApi.Offers = "[]";
             var kept = await adRoulette.GetRandomAdAsync();

@@ -4,6 +4,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Xunit;
 
@@ -36,6 +37,35 @@ namespace Peldafen.Alm.App.Tests
             Assert.Equal(path, e.Path);
             Assert.Equal(allplan2022.Id, e.ProcessId);
             Assert.False(closed.TryTake(out _, TimeSpan.FromSeconds(1)));
+        }
+
+        [Fact]
+        public void WindowWatchdogs_KeepTheirOwnProcessPrefixAndMayStopInAHandler()
+        {
+            var allplanPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Allplan", "Allplan_2020"));
+            var otherPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "Other_2020");
+            Directory.CreateDirectory(Path.GetDirectoryName(otherPath));
+            File.Copy(allplanPath, otherPath);
+            var closed = new BlockingCollection<string>();
+            var stopping = new WindowWatchdog("Other Test", 250, "ALLPLOT_MainFrameClass", "Other_");
+            stopping.OnProcessOpened += (processId, processPath) => stopping.Stop();
+            stopping.Start();
+            foreach (var prefix in new[] { "Allplan_", "Other_" })
+            {
+                var watchdog = new WindowWatchdog($"{prefix.TrimEnd('_')} Test", 250, "ALLPLOT_MainFrameClass", prefix);
+                watchdog.OnProcessClosed += (processId, processPath) => closed.Add(processPath);
+                watchdog.Start();
+            }
+
+            var allplan = StartAllplan(allplanPath, "Allplan Test");
+            var other = StartAllplan(otherPath, "Other Test");
+            Thread.Sleep(2000);
+            allplan.Kill();
+            other.Kill();
+
+            Assert.True(closed.TryTake(out var first, TimeSpan.FromSeconds(5)));
+            Assert.True(closed.TryTake(out var second, TimeSpan.FromSeconds(5)));
+            Assert.Equal(new[] { allplanPath, otherPath }, new[] { first, second }.OrderBy(path => path != allplanPath));
         }
     }
 }
