@@ -196,7 +196,19 @@ namespace Peldafen.Alm.App.Models
                 // ExecutablePath, and rows without one are dropped.
                 return System.Diagnostics.Process
                     .GetProcesses()
-                    .Where(p => p.ProcessName.StartsWith(_processNamePrefix ?? String.Empty))
+                    .Where(p =>
+                    {
+                        // Mono can't name a process that ended after GetProcesses listed it; it is
+                        // left out.
+                        try
+                        {
+                            return p.ProcessName.StartsWith(_processNamePrefix ?? String.Empty);
+                        }
+                        catch (InvalidOperationException)
+                        {
+                            return false;
+                        }
+                    })
                     .Join(collection.OfType<ManagementObject>(), p => p.Id, mo => (int)(uint)mo["ProcessId"], (p, mo) => new { p, mo })
                     .Select(a => new { a, path = (string)a.mo["ExecutablePath"] })
                     .Where(a => a.path != null)
