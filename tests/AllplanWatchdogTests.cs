@@ -15,8 +15,22 @@ namespace Peldafen.Alm.App.Tests
     /// </summary>
     public class AllplanWatchdogTests
     {
-        private static Process StartAllplan(string path, string title) =>
-            Process.Start(new ProcessStartInfo(path, $"\"{title}\"") { UseShellExecute = false });
+        private static readonly string AllplanPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Allplan", "Allplan_2020"));
+
+        /// <summary>
+        /// Starts a stand-in Allplan for each (path, title), lets the watchdogs see their windows,
+        /// then ends them all.
+        /// </summary>
+        private static Process[] OpenAndCloseAllplans(params (string path, string title)[] allplans)
+        {
+            var processes = allplans.Select(allplan => Process.Start(new ProcessStartInfo(allplan.path, $"\"{allplan.title}\"") { UseShellExecute = false })).ToArray();
+            Thread.Sleep(2000);
+            foreach (var process in processes)
+            {
+                process.Kill();
+            }
+            return processes;
+        }
 
         [Fact]
         public void AllplanClosed_ComesForAllplan2018To2023Only()
@@ -24,17 +38,12 @@ namespace Peldafen.Alm.App.Tests
             var closed = new BlockingCollection<AllplanClosedEventArgs>();
             IAllplanWatchdog allplanWatchdog = new AllplanWatchdog(Logger.None);
             allplanWatchdog.AllplanClosed += (sender, args) => closed.Add(args);
-            var path = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Allplan", "Allplan_2020"));
 
-            var allplan2017 = StartAllplan(path, "Allplan 2017");
-            var allplan2022 = StartAllplan(path, "Allplan 2022");
-            Thread.Sleep(2000);
-            allplan2017.Kill();
-            allplan2022.Kill();
+            var allplan2022 = OpenAndCloseAllplans((AllplanPath, "Allplan 2017"), (AllplanPath, "Allplan 2022"))[1];
 
             Assert.True(closed.TryTake(out var e, TimeSpan.FromSeconds(5)));
             Assert.Equal(2022, e.Version);
-            Assert.Equal(path, e.Path);
+            Assert.Equal(AllplanPath, e.Path);
             Assert.Equal(allplan2022.Id, e.ProcessId);
             Assert.False(closed.TryTake(out _, TimeSpan.FromSeconds(1)));
         }
@@ -42,10 +51,9 @@ namespace Peldafen.Alm.App.Tests
         [Fact]
         public void WindowWatchdogs_KeepTheirOwnProcessPrefixAndMayStopInAHandler()
         {
-            var allplanPath = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "Allplan", "Allplan_2020"));
             var otherPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "Other_2020");
             Directory.CreateDirectory(Path.GetDirectoryName(otherPath));
-            File.Copy(allplanPath, otherPath);
+            File.Copy(AllplanPath, otherPath);
             var closed = new BlockingCollection<string>();
             var stopping = new WindowWatchdog("Other Test", 250, "ALLPLOT_MainFrameClass", "Other_");
             stopping.OnProcessOpened += (processId, processPath) => stopping.Stop();
@@ -57,15 +65,11 @@ namespace Peldafen.Alm.App.Tests
                 watchdog.Start();
             }
 
-            var allplan = StartAllplan(allplanPath, "Allplan Test");
-            var other = StartAllplan(otherPath, "Other Test");
-            Thread.Sleep(2000);
-            allplan.Kill();
-            other.Kill();
+            OpenAndCloseAllplans((AllplanPath, "Allplan Test"), (otherPath, "Other Test"));
 
             Assert.True(closed.TryTake(out var first, TimeSpan.FromSeconds(5)));
             Assert.True(closed.TryTake(out var second, TimeSpan.FromSeconds(5)));
-            Assert.Equal(new[] { allplanPath, otherPath }, new[] { first, second }.OrderBy(path => path != allplanPath));
+            Assert.Equal(new[] { AllplanPath, otherPath }, new[] { first, second }.OrderBy(path => path != AllplanPath));
         }
     }
 }
