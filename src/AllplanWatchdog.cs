@@ -28,7 +28,7 @@ namespace Peldafen.Alm.App.Models
         private const string AllplanWindowClass = "ALLPLOT_MainFrameClass";
         private const string AllplanWindowNamePrefix = "Allplan ";
         private const string AllplanProcessNamePrefix = "Allplan_";
-        private readonly List<WindowWatchdog> _allplanWatchDogs = new List<WindowWatchdog>();
+        private readonly List<WindowWatchdog> _allplanWatchdogs = new List<WindowWatchdog>();
 
         private const int MinAllplanVersion = 2018;
         private const int MaxAllplanVersion = 2023;
@@ -43,11 +43,9 @@ namespace Peldafen.Alm.App.Models
             {
                 // Polls every 250 ms, which also sets the shared worker's interval.
                 var watchdog = new WindowWatchdog($"{AllplanWindowNamePrefix}{version}", workerThreadSleepTime: 250, windowClassName: AllplanWindowClass, processNamePrefix: AllplanProcessNamePrefix);
-                // The handler's first argument is the process id and its second is the path.
-                // Passed in this order they fill Path and ProcessId of the event args correctly.
                 // Each iteration captures its own version.
-                watchdog.OnProcessClosed += (path, processId) => { AllplanClosed?.Invoke(this, new AllplanClosedEventArgs(version, processId, path)); };
-                _allplanWatchDogs.Add(watchdog);
+                watchdog.OnProcessClosed += (processId, path) => { AllplanClosed?.Invoke(this, new AllplanClosedEventArgs(version, path, processId)); };
+                _allplanWatchdogs.Add(watchdog);
                 watchdog.Start();
             }
         }
