@@ -15,21 +15,19 @@ namespace Peldafen.Alm.App.Models
         /// Private members are looked up once. If one is missing, the type initializer throws on
         /// first use.
         /// </summary>
-        private static readonly System.Reflection.FieldInfo TicketOperationsFieldInfo = typeof(Flip).GetField("TicketOperations", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly System.Reflection.MethodInfo ModelGetterMethodInfo = typeof(Flip).GetProperty("model", BindingFlags.NonPublic | BindingFlags.Instance).GetMethod;
-        private static readonly System.Reflection.MethodInfo UpdatePropertyMethodInfo = typeof(Flip).GetMethod("UpdateProperty_CanUpgrade_CanReturn", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly FieldInfo TicketOperationsFieldInfo = typeof(Flip).GetField("TicketOperations", BindingFlags.NonPublic | BindingFlags.Instance);
+        private static readonly MethodInfo ModelGetterMethodInfo = typeof(Flip).GetProperty("model", BindingFlags.NonPublic | BindingFlags.Instance).GetMethod;
+        private static readonly MethodInfo UpdatePropertyMethodInfo = typeof(Flip).GetMethod("UpdateProperty_CanUpgrade_CanReturn", BindingFlags.NonPublic | BindingFlags.Instance);
 
         public static TicketOperationsForUi GetTicketOperations_Public(this Flip self)
         {
-            var value = TicketOperationsFieldInfo.GetValue(self);
             // Returns null if the field holds another type.
-            return value as TicketOperationsForUi;
+            return TicketOperationsFieldInfo.GetValue(self) as TicketOperationsForUi;
         }
 
         public static Clio GetModel_Public(this Flip self)
         {
-            var result = ModelGetterMethodInfo.Invoke(self, null);
-            return result as Clio;
+            return ModelGetterMethodInfo.Invoke(self, null) as Clio;
         }
 
         public static void UpdateProperty_CanUpgrade_CanReturn_Public(
@@ -64,11 +62,11 @@ namespace Peldafen.Alm.App.Models
             var clios = ClioReader.Instance.FetchLastTimeOnce() ?? ClioReader.Instance.Get().ToArray();
             // Each distinct normalized product key is fetched once, in parallel on the thread
             // pool.
-            var cono_clics = flips
+            var ticketTasks = flips
                 .Select(flip => flip.GetModel_Public().ProductKey)
                 .Select(Support.normalizeProductKey)
                 .Where(pk => !string.IsNullOrEmpty(pk)).Distinct()
-                .Select((string c0) => Task.Run(() => LicenseCentral.Instance.GetTicket(c0)))
+                .Select(productKey => Task.Run(() => LicenseCentral.Instance.GetTicket(productKey)))
                 .ToArray();
 
             var removalContainer = new List<string>();
@@ -78,13 +76,13 @@ namespace Peldafen.Alm.App.Models
 
                 // Blocks on every ticket task. Tickets that resolved to null are skipped, and keys
                 // are compared in normalized form.
-                var cono_clic = cono_clics.FirstOrDefault(ti => ti.Result != null && Support.normalizeProductKey(ti.Result.Id) == Support.normalizeProductKey(flip.GetModel_Public().ProductKey));
-                if (cono_clic != null)
+                var ticketTask = ticketTasks.FirstOrDefault(ti => ti.Result != null && Support.normalizeProductKey(ti.Result.Id) == Support.normalizeProductKey(flip.GetModel_Public().ProductKey));
+                if (ticketTask != null)
                 {
-                    flip.UpdateProperty_CanUpgrade_CanReturn_Public(cono_clic.Result, clios, ref removalContainer);
-                    if (flip != null && cono_clic.Result != null)
+                    flip.UpdateProperty_CanUpgrade_CanReturn_Public(ticketTask.Result, clios, ref removalContainer);
+                    if (flip != null && ticketTask.Result != null)
                     {
-                        LicenseTracker.Instance.TrackContainerMismatch(flip.GetModel_Public(), cono_clic.Result.LicenseInfo);
+                        LicenseTracker.Instance.TrackContainerMismatch(flip.GetModel_Public(), ticketTask.Result.LicenseInfo);
                     }
                 }
             }
