@@ -33,11 +33,9 @@ namespace Peldafen.Alm.App.Models
         public T Create<T>() where T : MarshalByRefObject
         {
             var type = typeof(T);
-            var obj = (T)_allplanDomain.CreateInstanceAndUnwrap(
+            return (T)_allplanDomain.CreateInstanceAndUnwrap(
                 type.Assembly.FullName,
                 type.FullName);
-
-            return obj;
         }
 
         protected virtual void Dispose(bool disposing)
@@ -95,8 +93,7 @@ namespace Peldafen.Alm.App.Models
                 return null;
             }
 
-            var assembly = Assembly.LoadFrom(path);
-            return assembly;
+            return Assembly.LoadFrom(path);
         }
     }
 }
