@@ -212,8 +212,8 @@ namespace Peldafen.Alm.App.Models
                     .Join(collection.OfType<ManagementObject>(), p => p.Id, mo => (int)(uint)mo["ProcessId"], (p, mo) => new { p, mo })
                     .Select(a => new { a, path = (string)a.mo["ExecutablePath"] })
                     .Where(a => a.path != null)
-                    .Select(a => (name: a.a.p.Id, process: a.a.p.ProcessName, path: a.path))
-                    .ToDictionary(p => p.name, p => (process: p.process, path: p.path));
+                    .Select(a => (id: a.a.p.Id, name: a.a.p.ProcessName, path: a.path))
+                    .ToDictionary(p => p.id, p => (name: p.name, path: p.path));
             }
         }
     }
