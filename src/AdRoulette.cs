@@ -2,7 +2,9 @@ using Newtonsoft.Json.Linq;
 using Serilog;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Timers;
 
 namespace Peldafen.Alm.App.Models
@@ -53,7 +55,7 @@ namespace Peldafen.Alm.App.Models
             }
         }
 
-        public async System.Threading.Tasks.Task<Ad> GetRandomAdAsync()
+        public async Task<Ad> GetRandomAdAsync()
         {
             // Only the timer handler sets _isInitialized, so until the first tick every call
             // fetches again.
@@ -76,7 +78,7 @@ namespace Peldafen.Alm.App.Models
             _isInitialized = true;
         }
 
-        private async System.Threading.Tasks.Task UpdateAdsAsync()
+        private async Task UpdateAdsAsync()
         {
             // Skips the call while an update is already running, on this or another thread.
             lock (_ads)
@@ -137,9 +139,9 @@ namespace Peldafen.Alm.App.Models
         {
             try
             {
-                if (System.IO.File.Exists(ad.ImagePath))
+                if (File.Exists(ad.ImagePath))
                 {
-                    System.IO.File.Delete(ad.ImagePath);
+                    File.Delete(ad.ImagePath);
                 }
             }
             catch (Exception e)
